@@ -28,11 +28,10 @@ internal static class Program
             return;
         }
 
-        // These three calls must come before any control is created. SetHighDpiMode has no effect
-        // after the first window exists.
+        // These calls must come before any control is created. System-aware DPI is set by
+        // app.manifest, since net48 has no Application.SetHighDpiMode.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
 
         var builder = Host.CreateApplicationBuilder(args);
 

@@ -94,7 +94,7 @@ public class PrintService : IDisposable
                 // of the same order number from sharing a path.
                 var printPath = savedPdfPath ?? Path.Combine(Path.GetTempPath(), $"order_{orderNumber}_{Guid.NewGuid():N}.pdf");
                 if (savedPdfPath is null)
-                    await File.WriteAllBytesAsync(printPath, pdfBytes);
+                    await Task.Run(() => File.WriteAllBytes(printPath, pdfBytes));
 
                 try
                 {
@@ -132,7 +132,7 @@ public class PrintService : IDisposable
         var fileName = $"Order_{orderNumber}_{timestamp}.pdf";
         var fullPath = Path.Combine(savePath, fileName);
 
-        await File.WriteAllBytesAsync(fullPath, pdfBytes);
+        await Task.Run(() => File.WriteAllBytes(fullPath, pdfBytes));
         _logger.LogInformation("Order #{OrderNumber} saved to {Path}", orderNumber, fullPath);
 
         return fullPath;

@@ -142,7 +142,6 @@ public partial class SettingsWindow : Window
         using var dialog = new FolderBrowserDialog
         {
             Description = "Select folder to save PDF orders",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true
         };
 
@@ -151,7 +150,7 @@ public partial class SettingsWindow : Window
         var currentPath = !string.IsNullOrWhiteSpace(PdfPathTextBox.Text) ? PdfPathTextBox.Text : _defaultPdfPath;
         if (Directory.Exists(currentPath))
         {
-            dialog.InitialDirectory = currentPath;
+            dialog.SelectedPath = currentPath;
         }
 
         if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -278,8 +277,8 @@ public partial class SettingsWindow : Window
             {
                 WebSocketUrl = UrlTextBox.Text.Trim(),
                 Token = token.Trim(),
-                ReconnectMinSeconds = 5,
-                ReconnectMaxSeconds = 60,
+                ReconnectDelaySeconds = 5,
+                MaxReconnectDelaySeconds = 60,
                 PrintTimeoutSeconds = 30,
                 PrintMode = PrintModeComboBox.SelectedIndex,
                 PdfSavePath = pdfPath

@@ -18,7 +18,7 @@ namespace OrderPrint.UI;
 /// <summary>
 /// Manages the Windows Form-based system tray interface for OrderPrint using WPF settings window.
 /// </summary>
-public class TrayApplicationContext : ApplicationContext
+public partial class TrayApplicationContext : ApplicationContext
 {
     /// <summary>
     /// Tray front end: shows connection, printer and queue state from Worker, and opens settings,
@@ -67,6 +67,7 @@ public class TrayApplicationContext : ApplicationContext
         _contextMenu.Items.Add(_printerItem);
         _contextMenu.Items.Add(_queueItem);
         _contextMenu.Items.Add(new ToolStripSeparator());
+        _contextMenu.Items.Add("View Status", null, ShowStatus);
         _contextMenu.Items.Add("Settings...", null, OnSettings);
         _contextMenu.Items.Add("Open Log Folder", null, OnOpenLogs);
         _contextMenu.Items.Add(new ToolStripSeparator());
