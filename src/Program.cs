@@ -52,7 +52,7 @@ internal static class Program
         // Worker instance.
         builder.Services.AddHostedService(sp => sp.GetRequiredService<Worker>());
 
-        var host = builder.Build();
+        using var host = builder.Build();
 
         // Run tray UI on main thread
         Application.Run(new TrayApplicationContext(host));
