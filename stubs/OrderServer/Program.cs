@@ -84,7 +84,7 @@ app.Map("/ws", async context =>
             {
                 await SendAsync(socket, "PONG", null);
             }
-            else if (type == "ACK" && !sentOrderIds.ContainsKey((string?)payload?["orderId"] ?? ""))
+            else if (type == "ACK" && !sentOrderIds.ContainsKey(payload?["orderId"]?.ToString() ?? ""))
             {
                 await SendAsync(socket, "ERROR", new { code = "UNKNOWN_ORDER", message = $"No order {payload?["orderId"]} was sent" });
             }

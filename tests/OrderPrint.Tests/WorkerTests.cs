@@ -39,13 +39,21 @@ public class WorkerTests : IDisposable
 
     private static string NewOrderId() => "test-" + Guid.NewGuid().ToString("N");
 
+    /// <summary>
+    /// Has the server send a well-formed order, and gives its new id.
+    /// </summary>
+    private string SendOrder(int orderNumber)
+    {
+        var orderId = NewOrderId();
+        _server.Send("ORDER", $"{{\"orderId\":\"{orderId}\",\"orderNumber\":{orderNumber},\"html\":\"<h1>Order {orderNumber}</h1>\"}}");
+        return orderId;
+    }
+
     [Fact]
     public void OrderIsSavedAsPdfAndAckedPrinted()
     {
         StartWorker("SavePdfOnly");
-        var orderId = NewOrderId();
-
-        _server.Send("ORDER", $"{{\"orderId\":\"{orderId}\",\"orderNumber\":501,\"html\":\"<h1>Order 501</h1>\"}}");
+        var orderId = SendOrder(501);
 
         Assert.True(_server.WaitForLine($"ACK {{\"orderId\":\"{orderId}\",\"status\":\"printed\"}}"));
         var pdf = Assert.Single(Directory.GetFiles(_pdfPath, "Order_501_*.pdf"));
@@ -57,9 +65,7 @@ public class WorkerTests : IDisposable
     {
         // Under Mono the shell "print" verb can't start, so PrintOnly takes the failure path.
         StartWorker("PrintOnly");
-        var orderId = NewOrderId();
-
-        _server.Send("ORDER", $"{{\"orderId\":\"{orderId}\",\"orderNumber\":502,\"html\":\"<h1>Order 502</h1>\"}}");
+        var orderId = SendOrder(502);
 
         Assert.True(_server.WaitForLine($"ACK {{\"orderId\":\"{orderId}\",\"status\":\"queued\"}}"));
         var dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Jalvetra", "OrderPrint", "orderprint.db");
@@ -88,10 +94,9 @@ public class WorkerTests : IDisposable
     {
         StartWorker("SavePdfOnly");
         var badId = NewOrderId();
-        var goodId = NewOrderId();
 
         _server.Send("ORDER", $"{{\"orderId\":\"{badId}\",\"html\":\"<h1>No number</h1>\"}}");
-        _server.Send("ORDER", $"{{\"orderId\":\"{goodId}\",\"orderNumber\":503,\"html\":\"<h1>Order 503</h1>\"}}");
+        var goodId = SendOrder(503);
 
         Assert.True(_server.WaitForLine($"ACK {{\"orderId\":\"{goodId}\""));
         Assert.Equal(0, _server.CountLines(badId + "\",\"status"));
