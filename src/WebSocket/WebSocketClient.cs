@@ -20,6 +20,7 @@ public class WebSocketClient : IDisposable
     private int _reconnectDelay;
     private bool _isAuthenticated;
     private System.Threading.Timer? _pingTimer;
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     /// <summary>
     /// Connected means the socket is Open and AUTH_OK was received.
@@ -233,7 +234,8 @@ public class WebSocketClient : IDisposable
 
     public async Task SendAckAsync(string orderId, string status)
     {
-        // Acks made while disconnected are dropped, not retried.
+        // Acks made while disconnected are dropped, not retried. The loop's token is not passed, so
+        // an order that finishes while the service stops is still acked.
         if (!IsConnected)
         {
             return;
@@ -250,7 +252,7 @@ public class WebSocketClient : IDisposable
             }
         };
 
-        await SendMessageAsync(ackMessage, _cts?.Token ?? CancellationToken.None);
+        await SendMessageAsync(ackMessage, CancellationToken.None);
     }
 
     private async Task SendMessageAsync(WebSocketMessage message, CancellationToken cancellationToken)
@@ -262,7 +264,17 @@ public class WebSocketClient : IDisposable
 
         var json = JsonSerializer.Serialize(message);
         var bytes = Encoding.UTF8.GetBytes(json);
-        await _webSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cancellationToken);
+        // The ping timer sends from a pool thread while the receive loop sends ACK and PONG, and a
+        // socket takes only one send at a time.
+        await _sendLock.WaitAsync(cancellationToken);
+        try
+        {
+            await _webSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cancellationToken);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 
     private async Task<WebSocketMessage?> ReceiveMessageAsync(CancellationToken cancellationToken)
