@@ -21,6 +21,7 @@ public class Worker : BackgroundService
     private readonly PrintQueue _printQueue;
     private readonly WebSocketClient _webSocketClient;
     private System.Threading.Timer? _queueProcessor;
+    private Task _queueTick = Task.CompletedTask;
     private string _cachedPrinterName = "Checking...";
 
     public bool IsConnected => _webSocketClient.IsConnected;
@@ -91,7 +92,7 @@ public class Worker : BackgroundService
 
         // Start queue processor
         _queueProcessor = new System.Threading.Timer(
-            async _ => await ProcessQueueAsync(),
+            _ => _queueTick = ProcessQueueAsync(),
             null,
             TimeSpan.FromSeconds(5),
             TimeSpan.FromSeconds(10));
@@ -209,11 +210,15 @@ public class Worker : BackgroundService
 
         // The timer is disposed first so no new tick starts against the disposed queue.
         _queueProcessor?.Dispose();
+
+        // base.StopAsync cancels stoppingToken, which ends ConnectAsync, and waits for it; a queue
+        // tick that is running is waited for too, so neither uses the objects disposed below. Both
+        // waits end when the host's stop timeout passes.
+        await base.StopAsync(cancellationToken);
+        await Task.WhenAny(_queueTick, Task.Delay(Timeout.Infinite, cancellationToken));
+
         _webSocketClient.Dispose();
         _printService.Dispose();
         _printQueue.Dispose();
-
-        // base.StopAsync cancels stoppingToken, which ends ConnectAsync.
-        await base.StopAsync(cancellationToken);
     }
 }
